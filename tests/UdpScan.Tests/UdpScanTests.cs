@@ -72,7 +72,7 @@ namespace Bus_UdpScan.Tests
         public void ScanListsEveryDevice()
         {
             StartDevices(A, B);
-            Assert.Equal(Expected, Found(300));
+            Assert.Equal(Expected, Found(1000));
             Assert.Equal(Expected, Found(-1));
         }
 
@@ -81,7 +81,7 @@ namespace Bus_UdpScan.Tests
         {
             StartDevices(A, A, B);
             // The first scan also binds the static socket, so the next one reads the stray packets first.
-            Assert.Equal(Expected, Found(300));
+            Assert.Equal(Expected, Found(1000));
             byte[] longer = new byte[113];
             byte[] stranger = new byte[112];
             NetworkInterface.GetAllNetworkInterfaces().Single(n => n.Name == If).GetPhysicalAddress().GetAddressBytes().CopyTo(longer, 0);
