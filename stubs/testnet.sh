@@ -30,6 +30,4 @@ if [ ${#devices[@]} -gt 0 ]; then
     read -r -t 30 _ <&"${COPROC[0]}"
     disown
 fi
-rc=0
-ip netns exec udpscan-scan "$@" || rc=$?
-exit $rc
+ip netns exec udpscan-scan "$@"
