@@ -100,9 +100,9 @@ namespace Bus_UdpScan
             // The socket is static and created once, then reused by later scans.
             if (UdpSocket == null)
             {
+                Socket s = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
                 try
                 {
-                    Socket s = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
                     // ReuseAddress lets this bind share port 541 with other sockets on the
                     // machine.
                     s.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
@@ -112,7 +112,9 @@ namespace Bus_UdpScan
                 }
                 catch (Exception)
                 {
-
+                    // A socket that could not be bound is closed, and the error goes to the caller.
+                    s.Close();
+                    throw;
                 }
             }
 
@@ -126,8 +128,8 @@ namespace Bus_UdpScan
                 IPEndPoint ipep = new IPEndPoint(IPAddress.Any, 0);
                 int index = 0;
 
-                // The loop ends only when Receive throws, normally on the receive timeout. The
-                // catch below then returns what was collected.
+                // The loop ends when Receive times out, and the catch below then returns what was
+                // collected. Any other error goes to the caller.
                 while (true)
                 {
                     int idx = UdpSocket.Receive(Buffer);
@@ -171,7 +173,7 @@ namespace Bus_UdpScan
                     }
                 }
             }
-            catch (Exception)
+            catch (SocketException e) when (e.SocketErrorCode == SocketError.TimedOut)
             {
 
             }
@@ -261,8 +263,14 @@ namespace Bus_UdpScan
                 // Binding to the adapter's own IPv4 address makes the broadcast go out from that
                 // adapter.
                 UdpClient UdpSend = new UdpClient(new IPEndPoint(IPAddress.Parse(ai.Ip), 0));
-                UdpSend.Send(SendBytes, SendBytes.Length, "255.255.255.255", 541);
-                UdpSend.Close();
+                try
+                {
+                    UdpSend.Send(SendBytes, SendBytes.Length, "255.255.255.255", 541);
+                }
+                finally
+                {
+                    UdpSend.Close();
+                }
             }
         }
     }
