@@ -43,8 +43,8 @@ namespace Bus_UdpScan
             // The first id field is big-endian. Id[0]=1 and Id[1]=2 give 258, so "258". Field four
             // is hex, e.g. 0x0A,0xFF gives "0aff".
             String id1 = ((Id[0] << 8) + Id[1]).ToString("d3");
-            String id2 = ((int)Id[2]).ToString("d3");
-            String id3 = ((int)Id[3]).ToString("d3");
+            String id2 = Id[2].ToString("d3");
+            String id3 = Id[3].ToString("d3");
             String id4 = Id[4].ToString("x2") + Id[5].ToString("x2");
             String id5 = ((Id[6] << 8) + Id[7]).ToString("d4");
             DeviceId = id1 + "-" + id2 + "-" + id3 + "-" + id4 + "-" + id5;
