@@ -125,8 +125,6 @@ namespace Bus_UdpScan
                 BroadCastMsg();
 
                 byte[] Buffer = new byte[500];
-                IPEndPoint ipep = new IPEndPoint(IPAddress.Any, 0);
-                int index = 0;
 
                 // The loop ends when Receive times out, and the catch below then returns what was
                 // collected. Any other error goes to the caller.
@@ -168,7 +166,6 @@ namespace Bus_UdpScan
                     if (!devicelist.ContainsKey(di.DeviceId + di.AdapterName))
                     {
                         devicelist.Add(di.DeviceId + di.AdapterName, di);
-                        index++;
                         continue;
                     }
                 }
