@@ -130,10 +130,10 @@ namespace Bus_UdpScan
                 // collected. Any other error goes to the caller.
                 while (true)
                 {
-                    int idx = UdpSocket.Receive(Buffer);
+                    int rcvlen = UdpSocket.Receive(Buffer);
                     // Only replies of exactly 112 bytes are parsed: 30 header bytes, then id 10,
                     // ip 4, name 64, type 2, serial 1 and model 1, ending at offset 111.
-                    if (idx != 112)
+                    if (rcvlen != 112)
                     {
                         continue;
                     }
